@@ -22,7 +22,7 @@ namespace CritHappensLauncher {
         private readonly ProgressBar bar;
         private readonly Label status;
         private const string CacheName = ".crit-files";
-        private const string RELEASE_PUBLIC_KEY = "<RSAKeyValue><Modulus>krFEnldKVcXXJL4xo3enpbrZH998O4Ai4CUor2KyAsA19UkbaQFtMhAQfzvUiQRhdESU3UB23Z2zS39p7P0jgtfWhooWbSeGsYlgvUUq0q5twWbUTLwX1SPojn4ETGPsUfUcp2A3plxN+J7/nQRlzuhy07Ns6MhBy0nPmmP4dQ4Dv+KFiYAN/B+pd9c84Mdi7sCcHxEUdyBqh1ShvpF74Ii1BNGZRsk0e8bf6Fv60WPLxh2tXGZ7FA+bLmG1kt8r9icoS75EN1/bA90acmiFbYf3Er7YJwGeIzuGXCvjouSxDcTGzkqKC0O5guxtv3akAIZluvz4W/LtrumRAlEEb8iK4LBbBB1HwEe377CSB10YR1MrehDGjRV0bpM1ZoWmNtcoZPyKiGHlUOhkFllzWkMNPPYs/wvLP1L0Icwt3kt4kSW8F6zrH3yNH5GTmbTsQc70eWWWY5IkumRPRHYMHPFiclfo3wGEBVB52Nq/TdW54v3T1CnjfuaAG4tIF9qb</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        internal const string RELEASE_PUBLIC_KEY = "<RSAKeyValue><Modulus>krFEnldKVcXXJL4xo3enpbrZH998O4Ai4CUor2KyAsA19UkbaQFtMhAQfzvUiQRhdESU3UB23Z2zS39p7P0jgtfWhooWbSeGsYlgvUUq0q5twWbUTLwX1SPojn4ETGPsUfUcp2A3plxN+J7/nQRlzuhy07Ns6MhBy0nPmmP4dQ4Dv+KFiYAN/B+pd9c84Mdi7sCcHxEUdyBqh1ShvpF74Ii1BNGZRsk0e8bf6Fv60WPLxh2tXGZ7FA+bLmG1kt8r9icoS75EN1/bA90acmiFbYf3Er7YJwGeIzuGXCvjouSxDcTGzkqKC0O5guxtv3akAIZluvz4W/LtrumRAlEEb8iK4LBbBB1HwEe377CSB10YR1MrehDGjRV0bpM1ZoWmNtcoZPyKiGHlUOhkFllzWkMNPPYs/wvLP1L0Icwt3kt4kSW8F6zrH3yNH5GTmbTsQc70eWWWY5IkumRPRHYMHPFiclfo3wGEBVB52Nq/TdW54v3T1CnjfuaAG4tIF9qb</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
         public UpdateForm(Dictionary<string, string> args) {
             this.args = args;
