@@ -47,7 +47,7 @@ namespace CritHappensLauncher.Tests {
 
         [Fact]
         public void CanWriteMakesTheFolderOrSaysNo() {
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string dir = UpdateTests.NewFolder();
             Assert.True(Program.CanWrite(Path.Combine(dir, "game")));
             Assert.Empty(Directory.GetFiles(Path.Combine(dir, "game")));
             File.WriteAllText(Path.Combine(dir, "file"), "");
@@ -56,8 +56,7 @@ namespace CritHappensLauncher.Tests {
 
         [Fact]
         public void InstalledFilesAreListedOnce() {
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
+            string dir = UpdateTests.NewFolder();
             Program.RecordInstalled(dir, "data\\a.pak");
             Program.RecordInstalled(dir, "game.exe");
             Program.RecordInstalled(dir, "data\\a.pak");
