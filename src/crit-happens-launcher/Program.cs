@@ -31,6 +31,7 @@ namespace CritHappensLauncher {
             return uri != null && uri.IsAbsoluteUri && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
         }
 
+        // Text that is such an address.
         internal static bool IsSafeUrl(string url) {
             Uri uri;
             return Uri.TryCreate(url, UriKind.Absolute, out uri) && IsWebUri(uri);
@@ -65,6 +66,7 @@ namespace CritHappensLauncher {
             return sb.Append('\\', slashes * 2).Append('"').ToString();
         }
 
+        // Lower-case hex SHA-256, as UpdateForm's Hash writes it.
         internal static string Sha256Hex(byte[] data) {
             using (SHA256 sha = SHA256.Create())
                 return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
