@@ -62,7 +62,7 @@ namespace CritHappensLauncher {
                         + " --dir " + Program.QuoteArg(dir) + " --exe " + Program.QuoteArg(exe);
                     Process.Start(new ProcessStartInfo(Application.ExecutablePath, elevated)
                         { Verb = "runas", UseShellExecute = true });
-                    Close2(); return;
+                    BeginClose(); return;
                 }
                 // A running copy of the game may still hold the files this
                 // update needs to write, so give it up to 30 seconds to close.
@@ -97,7 +97,7 @@ namespace CritHappensLauncher {
                 try { Program.Register(dir, newVersion); } catch { }
                 Say("Done. Starting the game…", 1);
                 Process.Start(new ProcessStartInfo(Path.Combine(dir, exe)) { WorkingDirectory = dir });
-                Close2();
+                BeginClose();
             } catch (Exception ex) {
                 Invoke((MethodInvoker)(() => {
                     MessageBox.Show(this, "The update failed: " + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -323,7 +323,7 @@ namespace CritHappensLauncher {
             return m.Success ? m.Groups[1].Value : "";
         }
 
-        private void Close2() { BeginInvoke((MethodInvoker)(() => Close())); }
+        private void BeginClose() { BeginInvoke((MethodInvoker)(() => Close())); }
 
         private void Say(string text, double p) {
             BeginInvoke((MethodInvoker)(() => {
