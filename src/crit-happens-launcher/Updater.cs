@@ -76,11 +76,11 @@ namespace CritHappensLauncher {
                 }
                 Say("Checking for the new version…", 0);
                 Uri manifestUri = new Uri(url);
-                string list = Encoding.UTF8.GetString(DownloadSmall(manifestUri, 65536));
-                string newVersion = JsonValue(list, "version");
-                string filesName = JsonValue(list, "files");
-                string filesUrl  = JsonValue(list, "files_url");
-                string signature = JsonValue(list, "signature");
+                string manifest = Encoding.UTF8.GetString(DownloadSmall(manifestUri, 65536));
+                string newVersion = JsonValue(manifest, "version");
+                string filesName = JsonValue(manifest, "files");
+                string filesUrl  = JsonValue(manifest, "files_url");
+                string signature = JsonValue(manifest, "signature");
                 if (!Program.IsSafeVersion(newVersion)) throw new Exception("The server's update information is incomplete.");
                 // The version was signed along with the file list, so only
                 // the holder of the release key can make this updater
@@ -93,7 +93,7 @@ namespace CritHappensLauncher {
                     throw new Exception("This update is not signed by the Crit Happens team (or was changed on the way), so it was not installed.");
                 if (wanted.Length > 0 && newVersion != wanted)
                     throw new Exception("The server offered version " + newVersion + " instead of " + wanted + ", so nothing was installed.");
-                DeltaUpdate(manifestUri, Encoding.UTF8.GetString(filesBytes), JsonValue(list, "blob_index_url"), newVersion, dir);
+                DeltaUpdate(manifestUri, Encoding.UTF8.GetString(filesBytes), JsonValue(manifest, "blob_index_url"), newVersion, dir);
                 try { Program.Register(dir, newVersion); } catch { }
                 Say("Done. Starting the game…", 1);
                 Process.Start(new ProcessStartInfo(Path.Combine(dir, exe)) { WorkingDirectory = dir });
@@ -199,8 +199,8 @@ namespace CritHappensLauncher {
                     // Allow the compressed piece a little more than the
                     // file's own size.
                     long wireLimit = e.Size + e.Size / 10 + (1 << 20);
-                    string chunkUrl;
-                    Download(blobByHash.TryGetValue(e.Sha, out chunkUrl) ? new Uri(chunkUrl) : new Uri(manifest, "blobs/" + blobName), blobPath, label, progress, progressEnd, wireLimit);
+                    string blobUrl;
+                    Download(blobByHash.TryGetValue(e.Sha, out blobUrl) ? new Uri(blobUrl) : new Uri(manifest, "blobs/" + blobName), blobPath, label, progress, progressEnd, wireLimit);
                     // Each piece is unpacked and put where it belongs right
                     // away, so two pieces are never held unpacked at once.
                     string unpacked = Path.Combine(tempRoot, e.Sha);
