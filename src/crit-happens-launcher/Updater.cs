@@ -70,8 +70,7 @@ namespace CritHappensLauncher {
                 if (int.TryParse(Arg("pid", ""), out waitPid)) {
                     Say("Waiting for the game to close…", 0);
                     try {
-                        Process gameProc = Process.GetProcessById(waitPid);
-                        gameProc.WaitForExit(30000);
+                        Process.GetProcessById(waitPid).WaitForExit(30000);
                     } catch { /* already closed */ }
                 }
                 Say("Checking for the new version…", 0);
@@ -136,8 +135,7 @@ namespace CritHappensLauncher {
             if (blobIndexUrl.Length > 0) {
                 string blobIndex = Encoding.UTF8.GetString(DownloadSmall(new Uri(blobIndexUrl), 16 << 20));
                 foreach (string raw in blobIndex.Split('\n')) {
-                    string row = raw.TrimEnd('\r');
-                    string[] f = row.Split('\t');
+                    string[] f = raw.TrimEnd('\r').Split('\t');
                     if (f.Length == 2 && Program.IsSafeUrl(f[1])) blobByHash[f[0]] = f[1];
                 }
             }
