@@ -326,7 +326,7 @@ namespace CritHappensLauncher {
         private void Say(string text, double p) {
             BeginInvoke((MethodInvoker)(() => {
                 if (text != null) status.Text = text;
-                bar.Value = Math.Max(0, Math.Min(1000, (int)(p * 1000)));
+                bar.Value = Math.Max(0, Math.Min(bar.Maximum, (int)(p * bar.Maximum)));
             }));
         }
 
