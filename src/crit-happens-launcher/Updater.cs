@@ -75,11 +75,11 @@ namespace CritHappensLauncher {
                 }
                 Say("Checking for the new version…", 0);
                 Uri manifestUri = new Uri(url);
-                string manifest = Encoding.UTF8.GetString(DownloadSmall(manifestUri, 65536));
-                string newVersion = JsonValue(manifest, "version");
-                string filesName = JsonValue(manifest, "files");
-                string filesUrl  = JsonValue(manifest, "files_url");
-                string signature = JsonValue(manifest, "signature");
+                string manifestText = Encoding.UTF8.GetString(DownloadSmall(manifestUri, 65536));
+                string newVersion = JsonValue(manifestText, "version");
+                string filesName = JsonValue(manifestText, "files");
+                string filesUrl  = JsonValue(manifestText, "files_url");
+                string signature = JsonValue(manifestText, "signature");
                 if (!Program.IsSafeVersion(newVersion)) throw new Exception("The server's update information is incomplete.");
                 // The version was signed along with the file list, so only
                 // the holder of the release key can make this updater
@@ -92,7 +92,7 @@ namespace CritHappensLauncher {
                     throw new Exception("This update is not signed by the Crit Happens team (or was changed on the way), so it was not installed.");
                 if (wanted.Length > 0 && newVersion != wanted)
                     throw new Exception("The server offered version " + newVersion + " instead of " + wanted + ", so nothing was installed.");
-                DeltaUpdate(manifestUri, Encoding.UTF8.GetString(filesBytes), JsonValue(manifest, "blob_index_url"), newVersion, dir);
+                DeltaUpdate(manifestUri, Encoding.UTF8.GetString(filesBytes), JsonValue(manifestText, "blob_index_url"), newVersion, dir);
                 try { Program.Register(dir, newVersion); } catch { }
                 Say("Done. Starting the game…", 1);
                 Process.Start(new ProcessStartInfo(Path.Combine(dir, exe)) { WorkingDirectory = dir });
